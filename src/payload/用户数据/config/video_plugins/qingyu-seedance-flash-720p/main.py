@@ -1,0 +1,1 @@
+# seedance-qingyu 视频插件占位
