@@ -166,7 +166,8 @@ internal class PatchInstaller {
                 MessageBox.Show("轻语AI已更新到当前发布版 0.3.90.183。\n\n已验证 H3视频768P-789、seedance-qingyu 与 ComfyUI 工作流导入器已安装；本地 ComfyUI 工作流入口随程序更新。\nAPI Key、连接配置、项目、自定义工作流和其他已安装插件均已保留。\n\n旧文件备份到：\n"+backup,"轻语AI更新完成",MessageBoxButtons.OK,MessageBoxIcon.Information);
                 ProcessStartInfo start=new ProcessStartInfo(Path.Combine(root,"轻语AI.exe"));
                 start.WorkingDirectory=root; start.UseShellExecute=true;
-                Process.Start(start);
+                // A relaunch that fails leaves the finished update in place.
+                try { Process.Start(start); } catch {}
             }
             return 0;
         } catch(Exception err) {
