@@ -114,11 +114,11 @@ internal class PatchInstaller {
             root=FindRoot(args);
             StopApp(root,args);
             string userData=Path.Combine(root,"用户数据");
-            backup=Path.Combine(userData,"patch-backup-0.3.90.183");
+            backup=Path.Combine(userData,"patch-backup-"+Version);
             // A backup left by an earlier run of this version gets a timestamp suffix so the two
             // stay separate.
             if(Directory.Exists(backup)) backup=backup+"-"+DateTime.Now.ToString("yyyyMMdd-HHmmss");
-            stage=Path.Combine(userData,"patch-stage-0.3.90.183-"+Guid.NewGuid().ToString("N"));
+            stage=Path.Combine(userData,"patch-stage-"+Version+"-"+Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(backup); Directory.CreateDirectory(stage);
             List<string> entries=new List<string>();
             using(Stream input=Assembly.GetExecutingAssembly().GetManifestResourceStream("patch-payload.zip"))
