@@ -56,7 +56,7 @@ public abstract class InstallerRun : IDisposable {
 
 public class InstallerTests : InstallerRun {
     [Fact]
-    public void Job1_InstallsIntoTheFolderItIsRunFrom() {
+    public void InstallsIntoTheFolderItIsRunFrom() {
         string root=MakeRoot("app");
         string plugin=Live(root,"用户数据/config/video_plugins/qingyu-seedance-flash-720p/main.py");
         Directory.CreateDirectory(Path.GetDirectoryName(plugin)); File.WriteAllText(plugin,"old");
@@ -68,7 +68,7 @@ public class InstallerTests : InstallerRun {
     }
 
     [Fact]
-    public void Job2_UpdateOfAFolderFailingTheRootTestWritesNothing() {
+    public void UpdateOfAFolderFailingTheRootTestWritesNothing() {
         string target=MakeDir("notroot"); Directory.CreateDirectory(Path.Combine(target,"用户数据"));
         string cwd=MakeDir("cwd");
         Assert.Equal(1,Run(cwd,"--update",target));
@@ -77,7 +77,7 @@ public class InstallerTests : InstallerRun {
     }
 
     [Fact]
-    public void Job6_AFailureMidwayRollsBack() {
+    public void AFailureMidwayRollsBack() {
         List<string> entries=Entries();
         string root=MakeRoot("app");
         string first=entries.Find(rel => rel.IndexOf("/workflows/")<0), blocked=entries[entries.Count-1];
@@ -92,7 +92,7 @@ public class InstallerTests : InstallerRun {
     }
 
     [Fact]
-    public void Job7_AnExistingWorkflowIsKept() {
+    public void AnExistingWorkflowIsKept() {
         string root=MakeRoot("app");
         string workflow=Live(root,"用户数据/workflows/comfyui-local.json");
         Directory.CreateDirectory(Path.GetDirectoryName(workflow)); File.WriteAllText(workflow,"mine");
@@ -102,7 +102,7 @@ public class InstallerTests : InstallerRun {
     }
 
     [Fact]
-    public void Job8_TheUninstallRecordIsWrittenUnlessIsolated() {
+    public void TheUninstallRecordIsWrittenUnlessIsolated() {
         string values=Path.Combine(temp,"home",".mono","registry","CurrentUser","software","microsoft","windows","currentversion","uninstall","aiqingyu041","values.xml");
         string root=MakeRoot("app");
         Assert.Equal(0,Run(root,"--isolated-test"));
@@ -153,7 +153,7 @@ public class RunningCopyTests : InstallerRun {
     }
 
     [Fact]
-    public void Job3_TheRunningCopyIsFoundAndStopped() {
+    public void TheRunningCopyIsFoundAndStopped() {
         string root=StartCopy("app");
         Assert.Equal(0,Run(MakeDir("cwd"),"--isolated-test"));
         foreach(string rel in Entries()) Assert.True(File.Exists(Live(root,rel)),rel);
@@ -161,7 +161,7 @@ public class RunningCopyTests : InstallerRun {
     }
 
     [Fact]
-    public void Job3_TwoRunningCopiesStopTheUpdate() {
+    public void TwoRunningCopiesStopTheUpdate() {
         string one=StartCopy("one"), two=StartCopy("two");
         string cwd=MakeDir("cwd");
         Assert.Equal(1,Run(cwd,"--isolated-test"));
